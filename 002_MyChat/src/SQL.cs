@@ -18,7 +18,7 @@ namespace MyChat
         {
             //物理目录
             string path = @"C:\Documents and Settings\Administrator\桌面\tools\mychat1.0\Chat";
-            str = "Data Source=.\\SQLEXPRESS;AttachDbFilename=\"" + path + "\\app_data\\chat.mdf\";Integrated Security=True;User Instance=True";
+            str = Properties.Settings.Default.ChatConnectionString;
             Con = new System.Data.SqlClient.SqlConnection(str);
         }
 

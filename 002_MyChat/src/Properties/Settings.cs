@@ -12,5 +12,15 @@ namespace MyChat.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.ConnectionString)]
+        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=127.0.0.1,1433;User ID=chat;Password=chat")]
+        public string ChatConnectionString {
+            get {
+                return ((string)(this["ChatConnectionString"]));
+            }
+        }
     }
 }
