@@ -95,6 +95,7 @@ namespace MyChat
             base(id1,senderName, message, sendtime1)
         {
             ifread = ifread1;
+            ifInDB = true;      //带id的消息来自数据库
         }
 
         public bool IfRead
@@ -117,6 +118,7 @@ namespace MyChat
     public class MsgTable   //ChatList 消息数据结构
     {
         private ArrayList list;
+        private String receivername = HttpContext.Current.User.Identity.Name;      //消息表属于创建它的用户
 
         public int MaxRecord
         {
@@ -170,7 +172,7 @@ namespace MyChat
                             query = "insert msg(sendername,receivername,msg,sendtime,ifread) values(@sendername,@receivername,@msg,@sendtime,'0')";
                             sql.ExecuteSql(query, false,
                                 Sql.CreateParameter("@sendername", ((Msg)list[i]).SenderName),
-                                Sql.CreateParameter("@receivername", HttpContext.Current.User.Identity.Name),
+                                Sql.CreateParameter("@receivername", receivername),
                                 Sql.CreateParameter("@msg", ((Msg)list[i]).Message),
                                 Sql.CreateParameter("@sendtime", ((Msg)list[i]).SendTime));
                         }
@@ -188,7 +190,7 @@ namespace MyChat
                             query = "insert msg(sendername,receivername,msg,sendtime,ifread) values(@sendername,@receivername,@msg,@sendtime,'1')";
                             sql.ExecuteSql(query, false,
                                 Sql.CreateParameter("@sendername", ((Msg)list[i]).SenderName),
-                                Sql.CreateParameter("@receivername", HttpContext.Current.User.Identity.Name),
+                                Sql.CreateParameter("@receivername", receivername),
                                 Sql.CreateParameter("@msg", ((Msg)list[i]).Message),
                                 Sql.CreateParameter("@sendtime", ((Msg)list[i]).SendTime));
                         }
@@ -324,6 +326,7 @@ namespace MyChat
                             Sql.CreateParameter("@sendtime", ((BaseMsg)list[i]).SendTime),
                             Sql.CreateParameter("@msg", ((BaseMsg)list[i]).Message));
                         list.RemoveAt(i);
+                        haveothermsg = true;
                     }
                 }
                 //若依然有信息没有及时发送
