@@ -182,43 +182,35 @@ class Session
         {
             if (reader.FieldCount == 0)
                 continue;
-            Type[] types = Enumerable.Range(0, reader.FieldCount).Select(reader.GetFieldType).ToArray();
+            // TYPE_INFO per column: INTN of 4 or 8 bytes, DATETIME2N (100 ns), else NVARCHAR(max)
+            byte[][] typeInfo = Enumerable.Range(0, reader.FieldCount).Select(reader.GetFieldType).Select(t =>
+                t == typeof(int) || t == typeof(short) ? new byte[] { 0x26, 4 }
+                : t == typeof(long) ? new byte[] { 0x26, 8 }
+                : t == typeof(DateTime) ? new byte[] { 0x2A, 7 }
+                : new byte[] { 0xE7, 0xFF, 0xFF, 0x09, 0x04, 0xD0, 0x00, 0x34 }).ToArray();
             w.Write((byte)0x81); // COLMETADATA
-            w.Write((ushort)types.Length);
-            for (int i = 0; i < types.Length; i++)
+            w.Write((ushort)typeInfo.Length);
+            for (int i = 0; i < typeInfo.Length; i++)
             {
                 w.Write(0);
                 w.Write((ushort)1); // nullable
-                if (types[i] == typeof(int) || types[i] == typeof(short))
-                    w.Write(new byte[] { 0x26, 4 });
-                else if (types[i] == typeof(long))
-                    w.Write(new byte[] { 0x26, 8 });
-                else if (types[i] == typeof(DateTime))
-                    w.Write(new byte[] { 0x2A, 7 }); // DATETIME2N, 100 ns
-                else
-                    w.Write(new byte[] { 0xE7, 0xFF, 0xFF, 0x09, 0x04, 0xD0, 0x00, 0x34 }); // NVARCHAR(max)
+                w.Write(typeInfo[i]);
                 BVarChar(w, reader.GetName(i));
             }
             long rows = 0;
             for (; reader.Read(); rows++)
             {
                 w.Write((byte)0xD1); // ROW
-                for (int i = 0; i < types.Length; i++)
+                for (int i = 0; i < typeInfo.Length; i++)
                 {
                     object value = reader.IsDBNull(i) ? null : reader.GetValue(i);
-                    if (types[i] == typeof(int) || types[i] == typeof(short))
+                    if (typeInfo[i][0] == 0x26)
                     {
-                        w.Write((byte)(value == null ? 0 : 4));
+                        w.Write((byte)(value == null ? 0 : typeInfo[i][1]));
                         if (value != null)
-                            w.Write(Convert.ToInt32(value));
+                            w.Write(BitConverter.GetBytes(Convert.ToInt64(value)), 0, typeInfo[i][1]);
                     }
-                    else if (types[i] == typeof(long))
-                    {
-                        w.Write((byte)(value == null ? 0 : 8));
-                        if (value != null)
-                            w.Write((long)value);
-                    }
-                    else if (types[i] == typeof(DateTime))
+                    else if (typeInfo[i][0] == 0x2A)
                     {
                         w.Write((byte)(value == null ? 0 : 8));
                         if (value != null)
