@@ -29,12 +29,21 @@ public class ChatTests
         Assert.StartsWith("200 0|<table", answer);
         Assert.Contains("getChatWnd('2','bob')", answer);
         Assert.Contains("getChatWnd('3','carol')", answer);
+        new Sql().ExecuteSql("insert into userinfo(username) values(@name); insert into friend(userid, othername) values(1, @name)", true, Sql.CreateParameter("@name", "<b>x'y</b>"));
+        answer = Chat.Run("alice", "job=friends&type=0");
+        new Sql().ExecuteSql("delete from friend where othername like '<b>%'; delete from userinfo where username like '<b>%'");
+        Assert.DoesNotContain("<b>", answer);
+        Assert.DoesNotContain("x'y", answer);
     }
 
     [Fact]
     public void GroupsJobListsGroups()
     {
         Assert.Contains("getChatWnd('1')><span class='FileListTitle'>friends</span>", Chat.Run("bob", "job=groups"));
+        new Sql().ExecuteSql("insert into \"group\"(name) values('<i>g</i>'); insert into group_user select id, 'bob' from \"group\" where name = '<i>g</i>'");
+        string answer = Chat.Run("bob", "job=groups");
+        new Sql().ExecuteSql("delete from group_user where groupid > 1; delete from \"group\" where id > 1");
+        Assert.Contains("<span class='FileListTitle'>&lt;i&gt;g&lt;/i&gt;</span>", answer);
     }
 
     [Fact]

@@ -659,12 +659,12 @@ namespace MyChat
 
                     onlinetmp += "<table border='0'  cellpadding='0' cellspacing='0'";
                     if (type == 1)
-                        onlinetmp += "onclick= parent.getdetail(" + menuID + ",'" + username + "')";
+                        onlinetmp += "onclick= \"parent.getdetail(" + menuID + ",'" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(username)) + "')\"";
                     else
-                        onlinetmp += "onclick=parent.getChatWnd('" + menuID + "','" + username + "')";
+                        onlinetmp += "onclick=\"parent.getChatWnd('" + menuID + "','" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(username)) + "')\"";
                     onlinetmp += " ><tr><td ><span  id='sp" + menuID + "' class='FileListBig' ><img id='fc" + menuID + "' src='face/" + head;
                     onlinetmp += "' width=32 height=32 border=0 title='趣查帐号：" + menuID + "' class='face' onMouseDown=this.className='face-2' onMouseUp=this.className='face-1' onMouseOver=this.className='face-1' onMouseOut=this.className='face'></td><td><span class='FileListTitle'>";
-                    onlinetmp += username + "</span></span></td></tr></table>";
+                    onlinetmp += HttpUtility.HtmlEncode(username) + "</span></span></td></tr></table>";
                 }
                 else  //离线
                 {
@@ -672,12 +672,12 @@ namespace MyChat
                         HttpContext.Current.Cache.Remove(username);
                     offlinetmp += "<table border='0'  cellpadding='0' cellspacing='0'";
                     if (type == 1)
-                        offlinetmp += "onclick= parent.getdetail(" + menuID + ",'" + username + "')";
+                        offlinetmp += "onclick= \"parent.getdetail(" + menuID + ",'" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(username)) + "')\"";
                     else
-                        offlinetmp += "onclick=parent.getChatWnd('" + menuID + "','" + username + "')";
+                        offlinetmp += "onclick=\"parent.getChatWnd('" + menuID + "','" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(username)) + "')\"";
                     offlinetmp += "><tr><td ><span  id='sp" + menuID + "' class='FileListBig' ><img id='fc" + menuID + "' src='face/" + head;
                     offlinetmp += "' width=32 height=32 border=0 title='趣查帐号：" + menuID + "' class='face' onMouseDown=this.className='face-2' onMouseUp=this.className='face-1' onMouseOver=this.className='face-1' onMouseOut=this.className='face' style='filter: Gray;'></td><td><span class='FileListTitle'>";
-                    offlinetmp += username + "</span></span></td></tr></table>";
+                    offlinetmp += HttpUtility.HtmlEncode(username) + "</span></span></td></tr></table>";
                 }
             }
             query.Close();
@@ -697,7 +697,7 @@ namespace MyChat
             {
                 mystr += "<span id='gp" + tb["id"].ToString();
                 mystr += "' onMouseOver=this.className='face-1' onMouseOut=this.className='face' style='filter: Gray;height:22' onMouseDown=this.className='face-2' onMouseUp=this.className='face-1' class='FileListBig' onclick=parent.getChatWnd('";
-                mystr += tb["id"].ToString() + "')><span class='FileListTitle'>" + tb["name"].ToString() + "</span></span><br/>";
+                mystr += tb["id"].ToString() + "')><span class='FileListTitle'>" + HttpUtility.HtmlEncode(tb["name"].ToString()) + "</span></span><br/>";
             }
             tb.Close();
             return mystr;
