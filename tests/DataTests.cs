@@ -29,8 +29,12 @@ public class DataTests
     {
         new Sql().ExecuteSql("create or replace function usercount() returns table(n bigint) as 'select count(*) from userinfo' language sql");
         new Sql().ExecuteSql("create or replace function markall() returns void as 'update msg set ifread = ifread' language sql");
-        DataTable table = new Sql().getDataSet("usercount").Tables[0];
+        Sql sql = new Sql();
+        DataTable table = sql.getDataSet("usercount").Tables[0];
         Assert.Equal(4L, table.Rows[0]["n"]);
+        Assert.Equal(4L, sql.getMyDataSet("select count(*) from userinfo").Tables[0].Rows[0][0]); // plain text after a procedure
+        sql.ExecuteSql("update msg set ifread = ifread", false);
+        Assert.Equal(4L, sql.getMyDataSet("select count(*) from userinfo").Tables[0].Rows[0][0]); // on the connection left open
         Assert.True(new Sql().exec("markall"));
     }
 

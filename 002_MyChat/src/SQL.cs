@@ -50,9 +50,11 @@ namespace MyChat
         {
             command.Connection = Con;
             command.CommandText = sql;
+            command.CommandType = CommandType.Text;
             DataSet dataset = new DataSet();
             System.Data.SqlClient.SqlDataAdapter sqlda = new System.Data.SqlClient.SqlDataAdapter(command);
-            Con.Open();
+            if (Con.State != ConnectionState.Open)
+                Con.Open();
             sqlda.Fill(dataset);
             command.Connection.Close();
             return dataset;
@@ -64,7 +66,8 @@ namespace MyChat
             myCommand.Parameters.AddRange(parameters);
             DataSet dataset = new DataSet();
             SqlDataAdapter sqlda = new SqlDataAdapter(myCommand);
-            Con.Open();
+            if (Con.State != ConnectionState.Open)
+                Con.Open();
             sqlda.Fill(dataset);
             Con.Close();
             return dataset;
@@ -108,7 +111,8 @@ namespace MyChat
             command.CommandText = produreName;
             DataSet dataset = new DataSet();
             System.Data.SqlClient.SqlDataAdapter sqlda = new System.Data.SqlClient.SqlDataAdapter(command);
-            Con.Open();
+            if (Con.State != ConnectionState.Open)
+                Con.Open();
             sqlda.Fill(dataset);
             command.Connection.Close();
             return dataset;
