@@ -106,6 +106,7 @@ public class ChatTests
         table.Add("alice", text + "3"); // all unread: they go to the database as unread
         Assert.Equal(2, Chat.Count("msg where receivername='bob' and ifread=1 and msg like '" + text + "%'"));
         Assert.Single(table.List);
+        Assert.True(table.HaveOtherMsg);
     }
 
     [Fact]
@@ -114,16 +115,25 @@ public class ChatTests
         Chat.SignIn("alice");
         MyGroup group = new MyGroup("2");
         group.MaxRecord = 2;
-        group.Add(new BaseMsg("alice", "one"));
+        group.Add(new BaseMsg("alice", "old", DateTime.Now.AddMinutes(-10)));
         group.Add(new BaseMsg("bob", "two"));
         System.Threading.Thread.Sleep(10);
-        group.Add(new BaseMsg("bob", "three"));
-        Assert.Equal(2, Chat.Count("groupmsg where groupid=2"));
+        group.Add(new BaseMsg("bob", "three")); // the old message goes to the database, recent ones stay
+        Assert.Equal(1, Chat.Count("groupmsg where groupid=2"));
+        Assert.Equal(2, group.List.Count);
+        Assert.True(group.HaveOtherMsg);
+        group.Add(new BaseMsg("alice", "four")); // still too many: all go
+        Assert.Equal(3, Chat.Count("groupmsg where groupid=2"));
         Assert.Single(group.List);
         Chat.SignIn("carol");
         string[] received = Array.ConvertAll(group.ReceiveMsg().List.ToArray(), m => ((BaseMsg)m).Message);
         Array.Sort(received);
-        Assert.Equal(new[] { "one", "three", "two" }, received);
+        Assert.Equal(new[] { "four", "three", "two" }, received);
+        new Sql().ExecuteSql("insert into groupmsg select 3, 'bob', now(), 'many' from generate_series(1, 101)");
+        MyGroup many = new MyGroup("3");
+        many.HaveOtherMsg = true;
+        Assert.Equal(101, many.ReceiveMsg().List.Count);
+        Assert.Equal(0, Chat.Count("groupmsg where groupid=0"));
     }
 
     static bool Online(string friend)

@@ -8,6 +8,7 @@ using System.Data.SqlClient;
 using System.Collections;
 using System.Security.Cryptography;
 using System.IO;
+using System.Runtime.CompilerServices;
 namespace MyChat
 {
     public class BaseMsg           //一个完整的聊天消息按格式包含的内容
@@ -196,6 +197,7 @@ namespace MyChat
                         }
                     }
                     list.Clear();
+                    haveothermsg = true;
                 }
                 sql.Con.Close();
             }
@@ -248,7 +250,7 @@ namespace MyChat
         private int id = 0;     //若为-1  则表示自己的消息      消息保存的id;
         private bool haveothermsg = false;
         private RTT receivetime = new RTT();
-        private TimeSpan ts = new TimeSpan(500);
+        private TimeSpan ts = new TimeSpan(0, 0, 500);
         private int askdbnum = 0;
 
         protected ArrayList list;
@@ -304,6 +306,7 @@ namespace MyChat
         }
 
         //用于添加消息
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Add(BaseMsg msg1)
         {
             //若超过了总数，则转移到数据库中  消息清空
@@ -359,6 +362,7 @@ namespace MyChat
             base(groupid)
         {
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public GroupMsgTable ReceiveMsg()  //收消息
         {
             GroupMsgTable msgTable = new GroupMsgTable();
@@ -385,7 +389,7 @@ namespace MyChat
 
                 while (reader.Read())
                 {
-                    msgTable.Add(new BaseMsg(reader["sendername"].ToString(), reader["msg"].ToString(), DateTime.Parse(reader["sendtime"].ToString())));
+                    msgTable.List.Add(new BaseMsg(reader["sendername"].ToString(), reader["msg"].ToString(), DateTime.Parse(reader["sendtime"].ToString())));
                 }
                 reader.Close();
 
@@ -402,7 +406,7 @@ namespace MyChat
             {
                 if (((BaseMsg)list[i]).SendTime >= startTime && ((BaseMsg)list[i]).SenderName != username)
                 {
-                    msgTable.Add((BaseMsg)list[i]);
+                    msgTable.List.Add((BaseMsg)list[i]);
                 }
             }
             if (index != -1)
