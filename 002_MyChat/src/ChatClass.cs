@@ -636,6 +636,7 @@ namespace MyChat
             {
                 string menuID = query["userid"].ToString();
                 string username = (string)query["username"];
+                string jsname = HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(username));     //onclick里的用户名
                 string head = null;
                 if (CheckMessage(username))
                 {
@@ -663,9 +664,9 @@ namespace MyChat
 
                     onlinetmp += "<table border='0'  cellpadding='0' cellspacing='0'";
                     if (type == 1)
-                        onlinetmp += "onclick= \"parent.getdetail(" + menuID + ",'" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(username)) + "')\"";
+                        onlinetmp += "onclick= \"parent.getdetail(" + menuID + ",'" + jsname + "')\"";
                     else
-                        onlinetmp += "onclick=\"parent.getChatWnd('" + menuID + "','" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(username)) + "')\"";
+                        onlinetmp += "onclick=\"parent.getChatWnd('" + menuID + "','" + jsname + "')\"";
                     onlinetmp += " ><tr><td ><span  id='sp" + menuID + "' class='FileListBig' ><img id='fc" + menuID + "' src='face/" + head;
                     onlinetmp += "' width=32 height=32 border=0 title='趣查帐号：" + menuID + "' class='face' onMouseDown=this.className='face-2' onMouseUp=this.className='face-1' onMouseOver=this.className='face-1' onMouseOut=this.className='face'></td><td><span class='FileListTitle'>";
                     onlinetmp += HttpUtility.HtmlEncode(username) + "</span></span></td></tr></table>";
@@ -676,9 +677,9 @@ namespace MyChat
                         HttpContext.Current.Cache.Remove(username);
                     offlinetmp += "<table border='0'  cellpadding='0' cellspacing='0'";
                     if (type == 1)
-                        offlinetmp += "onclick= \"parent.getdetail(" + menuID + ",'" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(username)) + "')\"";
+                        offlinetmp += "onclick= \"parent.getdetail(" + menuID + ",'" + jsname + "')\"";
                     else
-                        offlinetmp += "onclick=\"parent.getChatWnd('" + menuID + "','" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(username)) + "')\"";
+                        offlinetmp += "onclick=\"parent.getChatWnd('" + menuID + "','" + jsname + "')\"";
                     offlinetmp += "><tr><td ><span  id='sp" + menuID + "' class='FileListBig' ><img id='fc" + menuID + "' src='face/" + head;
                     offlinetmp += "' width=32 height=32 border=0 title='趣查帐号：" + menuID + "' class='face' onMouseDown=this.className='face-2' onMouseUp=this.className='face-1' onMouseOver=this.className='face-1' onMouseOut=this.className='face' style='filter: Gray;'></td><td><span class='FileListTitle'>";
                     offlinetmp += HttpUtility.HtmlEncode(username) + "</span></span></td></tr></table>";
