@@ -406,7 +406,7 @@ namespace MyChat
             {
                 if (((BaseMsg)list[i]).SendTime >= startTime && ((BaseMsg)list[i]).SenderName != username)
                 {
-                    msgTable.List.Add((BaseMsg)list[i]);
+                    msgTable.List.Add(list[i]);
                 }
             }
             if (index != -1)
@@ -720,7 +720,7 @@ namespace MyChat
                 while (dt.Read())
                 {
                     if (curUser.Message.List.Count < curUser.Message.MaxRecord)
-                        curUser.Message.Add(new Msg(int.Parse(dt["id"].ToString()), dt["sendername"].ToString(), dt["msg"].ToString(), DateTime.Parse(dt["sendtime"].ToString()), dt["ifread"].ToString() == "1" ? false : true));
+                        curUser.Message.Add(new Msg(int.Parse(dt["id"].ToString()), dt["sendername"].ToString(), dt["msg"].ToString(), DateTime.Parse(dt["sendtime"].ToString()), dt["ifread"].ToString() != "1"));
                     else
                     {
                         curUser.Message.HaveOtherMsg = true;

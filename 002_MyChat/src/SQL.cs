@@ -16,8 +16,6 @@ namespace MyChat
         public SqlCommand command = new SqlCommand();
         public Sql()
         {
-            //物理目录
-            string path = @"C:\Documents and Settings\Administrator\桌面\tools\mychat1.0\Chat";
             str = Properties.Settings.Default.ChatConnectionString;
             Con = new System.Data.SqlClient.SqlConnection(str);
         }
@@ -31,12 +29,9 @@ namespace MyChat
         {
             if (Con.State != ConnectionState.Open)
                 Con.Open();
-            SqlDataReader sdr;
             SqlCommand myCommand    //新建一个SqlCommand，执行SQL语句
                 = new SqlCommand(search, Con);
-            sdr = myCommand.ExecuteReader();		//执行SQL语句
-
-            return sdr;
+            return myCommand.ExecuteReader();		//执行SQL语句
         }
         public SqlDataReader GetReader(String search, params SqlParameter[] parameters)
         {
