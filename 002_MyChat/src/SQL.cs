@@ -10,7 +10,7 @@ namespace MyChat
 {
     public class Sql
     {
-        //添加sqlsever
+        //添加sqlserver
         public SqlConnection Con;
         private string str = null;
         public SqlCommand command = new SqlCommand();
@@ -99,11 +99,11 @@ namespace MyChat
         }
 
         //20080821 asp.net　数据集
-        public DataSet getDataSet(String produreName)
+        public DataSet getDataSet(String procedureName)
         {
             command.Connection = Con;
             command.CommandType = CommandType.StoredProcedure;
-            command.CommandText = produreName;
+            command.CommandText = procedureName;
             DataSet dataset = new DataSet();
             System.Data.SqlClient.SqlDataAdapter sqlda = new System.Data.SqlClient.SqlDataAdapter(command);
             if (Con.State != ConnectionState.Open)
@@ -112,25 +112,25 @@ namespace MyChat
             command.Connection.Close();
             return dataset;
         }
-        public bool exec(String produreName)
+        public bool exec(String procedureName)
         {
-            bool type = false;
+            bool result = false;
             command.Connection = Con;
             command.CommandType = CommandType.StoredProcedure;
-            command.CommandText = produreName;
+            command.CommandText = procedureName;
             try
             {
                 if (Con.State != ConnectionState.Open)
                     Con.Open();
                 command.ExecuteNonQuery();
-                type = true;
+                result = true;
             }
             finally
             {
                 command.Connection.Close();
             }
 
-            return type;
+            return result;
         }
 
     }
